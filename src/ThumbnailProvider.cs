@@ -150,31 +150,31 @@ namespace ZXThumbnailer {
 
                 // Only the first 6144 bytes of this buffer are filled, one per 8-pixel run. They
                 // are ordered 32 bytes per screen row, top to bottom, and the drawing loop reads
-                // them with the running index uminus.
+                // them with the running index displayIndex.
                 byte[] zxdisplay = new byte[6144 + 768 + 64 + 1];
 
                 //rearranging source data as it is not in the right order
-                int uminus = 0;
-                for (int y1 = 0; y1 <= 2; y1++)
-                    for (int y2 = 0; y2 <= 7; y2++)
-                        for (int y3 = (0x800 * y1) + (y2 * (0x20)); y3 <= (0x800 * (y1 + 1)) - 1; y3 += 0x100)
+                int displayIndex = 0;
+                for (int third = 0; third <= 2; third++)
+                    for (int charRow = 0; charRow <= 7; charRow++)
+                        for (int lineStart = (0x800 * third) + (charRow * (0x20)); lineStart <= (0x800 * (third + 1)) - 1; lineStart += 0x100)
                             for (int x = 0; x <= 31; x++)
                             {
-                                // uminus only increases here, so consecutive source runs land in
-                                // consecutive output bytes.
-                                zxdisplay[uminus] = source_mem[y3 + x];
-                                uminus++;
+                                // displayIndex only increases here, so consecutive source runs
+                                // land in consecutive output bytes.
+                                zxdisplay[displayIndex] = source_mem[lineStart + x];
+                                displayIndex++;
                             }
 
 
                 //create bitmap
-                uminus = 0;
-                // For each cell, rr ends up as the palette index used for clear bits (paper) and e
-                // for set bits (ink). Both are recomputed for every byte column.
-                int u = 0;
-                int color1, color2, bright;
-                int attuninib;
-                int rr = 0; int e = 0;
+                displayIndex = 0;
+                // For each cell, paper ends up as the palette index used for clear bits and ink
+                // for set bits. Both are recomputed for every byte column.
+                int runLeft = 0;
+                int brightOffset, bright, flash;
+                int attribute;
+                int paper = 0; int ink = 0;
 
                 //ZX Spectrum NEX
                 if(len_source_mem == 6912 + 64)
@@ -183,355 +183,355 @@ namespace ZXThumbnailer {
                     // 2–4 and blue in bits 0–1. The 3-bit channels run 0,36,73,109,146,182,219,255
                     // and the 2-bit one runs 0,85,170,255. For example, index 227 = 7×32 + 0×4 + 3
                     // gives (0,255,255).
-                    Color[] ZXspgpu2bit = new System.Drawing.Color[256];
-                    ZXspgpu2bit[0] = Color.FromArgb(255,0   ,0,0);
-                    ZXspgpu2bit[1] = Color.FromArgb(255,0   ,0,85);
-                    ZXspgpu2bit[2] = Color.FromArgb(255,0   ,0,170);
-                    ZXspgpu2bit[3] = Color.FromArgb(255,0   ,0,255);
-                    ZXspgpu2bit[4] = Color.FromArgb(255,36  ,0,0);
-                    ZXspgpu2bit[5] = Color.FromArgb(255,36  ,0,85);
-                    ZXspgpu2bit[6] = Color.FromArgb(255,36  ,0,170);
-                    ZXspgpu2bit[7] = Color.FromArgb(255,36  ,0,255);
-                    ZXspgpu2bit[8] = Color.FromArgb(255,73  ,0,0);
-                    ZXspgpu2bit[9] = Color.FromArgb(255,73  ,0,85);
-                    ZXspgpu2bit[10] = Color.FromArgb(255,73  ,0,170);
-                    ZXspgpu2bit[11] = Color.FromArgb(255,73  ,0,255);
-                    ZXspgpu2bit[12] = Color.FromArgb(255,109 ,0,0);
-                    ZXspgpu2bit[13] = Color.FromArgb(255,109 ,0,85);
-                    ZXspgpu2bit[14] = Color.FromArgb(255,109 ,0,170);
-                    ZXspgpu2bit[15] = Color.FromArgb(255,109 ,0,255);
-                    ZXspgpu2bit[16] = Color.FromArgb(255,146 ,0,0);
-                    ZXspgpu2bit[17] = Color.FromArgb(255,146 ,0,85);
-                    ZXspgpu2bit[18] = Color.FromArgb(255,146 ,0,170);
-                    ZXspgpu2bit[19] = Color.FromArgb(255,146 ,0,255);
-                    ZXspgpu2bit[20] = Color.FromArgb(255,182 ,0,0);
-                    ZXspgpu2bit[21] = Color.FromArgb(255,182 ,0,85);
-                    ZXspgpu2bit[22] = Color.FromArgb(255,182 ,0,170);
-                    ZXspgpu2bit[23] = Color.FromArgb(255,182 ,0,255);
-                    ZXspgpu2bit[24] = Color.FromArgb(255,219 ,0,0);
-                    ZXspgpu2bit[25] = Color.FromArgb(255,219 ,0,85);
-                    ZXspgpu2bit[26] = Color.FromArgb(255,219 ,0,170);
-                    ZXspgpu2bit[27] = Color.FromArgb(255,219 ,0,255);
-                    ZXspgpu2bit[28] = Color.FromArgb(255,255 ,0,0);
-                    ZXspgpu2bit[29] = Color.FromArgb(255,255 ,0,85);
-                    ZXspgpu2bit[30] = Color.FromArgb(255,255 ,0,170);
-                    ZXspgpu2bit[31] = Color.FromArgb(255,255 ,0,255);
-                    ZXspgpu2bit[32] = Color.FromArgb(255,0   ,36,0);
-                    ZXspgpu2bit[33] = Color.FromArgb(255,0   ,36,85);
-                    ZXspgpu2bit[34] = Color.FromArgb(255,0   ,36,170);
-                    ZXspgpu2bit[35] = Color.FromArgb(255,0   ,36,255);
-                    ZXspgpu2bit[36] = Color.FromArgb(255,36  ,36,0);
-                    ZXspgpu2bit[37] = Color.FromArgb(255,36  ,36,85);
-                    ZXspgpu2bit[38] = Color.FromArgb(255,36  ,36,170);
-                    ZXspgpu2bit[39] = Color.FromArgb(255,36  ,36,255);
-                    ZXspgpu2bit[40] = Color.FromArgb(255,73  ,36,0);
-                    ZXspgpu2bit[41] = Color.FromArgb(255,73  ,36,85);
-                    ZXspgpu2bit[42] = Color.FromArgb(255,73  ,36,170);
-                    ZXspgpu2bit[43] = Color.FromArgb(255,73  ,36,255);
-                    ZXspgpu2bit[44] = Color.FromArgb(255,109 ,36,0);
-                    ZXspgpu2bit[45] = Color.FromArgb(255,109 ,36,85);
-                    ZXspgpu2bit[46] = Color.FromArgb(255,109 ,36,170);
-                    ZXspgpu2bit[47] = Color.FromArgb(255,109 ,36,255);
-                    ZXspgpu2bit[48] = Color.FromArgb(255,146 ,36,0);
-                    ZXspgpu2bit[49] = Color.FromArgb(255,146 ,36,85);
-                    ZXspgpu2bit[50] = Color.FromArgb(255,146 ,36,170);
-                    ZXspgpu2bit[51] = Color.FromArgb(255,146 ,36,255);
-                    ZXspgpu2bit[52] = Color.FromArgb(255,182 ,36,0);
-                    ZXspgpu2bit[53] = Color.FromArgb(255,182 ,36,85);
-                    ZXspgpu2bit[54] = Color.FromArgb(255,182 ,36,170);
-                    ZXspgpu2bit[55] = Color.FromArgb(255,182 ,36,255);
-                    ZXspgpu2bit[56] = Color.FromArgb(255,219 ,36,0);
-                    ZXspgpu2bit[57] = Color.FromArgb(255,219 ,36,85);
-                    ZXspgpu2bit[58] = Color.FromArgb(255,219 ,36,170);
-                    ZXspgpu2bit[59] = Color.FromArgb(255,219 ,36,255);
-                    ZXspgpu2bit[60] = Color.FromArgb(255,255 ,36,0);
-                    ZXspgpu2bit[61] = Color.FromArgb(255,255 ,36,85);
-                    ZXspgpu2bit[62] = Color.FromArgb(255,255 ,36,170);
-                    ZXspgpu2bit[63] = Color.FromArgb(255,255 ,36,255);
-                    ZXspgpu2bit[64] = Color.FromArgb(255,0   ,73,0);
-                    ZXspgpu2bit[65] = Color.FromArgb(255,0   ,73,85);
-                    ZXspgpu2bit[66] = Color.FromArgb(255,0   ,73,170);
-                    ZXspgpu2bit[67] = Color.FromArgb(255,0   ,73,255);
-                    ZXspgpu2bit[68] = Color.FromArgb(255,36  ,73,0);
-                    ZXspgpu2bit[69] = Color.FromArgb(255,36  ,73,85);
-                    ZXspgpu2bit[70] = Color.FromArgb(255,36  ,73,170);
-                    ZXspgpu2bit[71] = Color.FromArgb(255,36  ,73,255);
-                    ZXspgpu2bit[72] = Color.FromArgb(255,73  ,73,0);
-                    ZXspgpu2bit[73] = Color.FromArgb(255,73  ,73,85);
-                    ZXspgpu2bit[74] = Color.FromArgb(255,73  ,73,170);
-                    ZXspgpu2bit[75] = Color.FromArgb(255,73  ,73,255);
-                    ZXspgpu2bit[76] = Color.FromArgb(255,109 ,73,0);
-                    ZXspgpu2bit[77] = Color.FromArgb(255,109 ,73,85);
-                    ZXspgpu2bit[78] = Color.FromArgb(255,109 ,73,170);
-                    ZXspgpu2bit[79] = Color.FromArgb(255,109 ,73,255);
-                    ZXspgpu2bit[80] = Color.FromArgb(255,146 ,73,0);
-                    ZXspgpu2bit[81] = Color.FromArgb(255,146 ,73,85);
-                    ZXspgpu2bit[82] = Color.FromArgb(255,146 ,73,170);
-                    ZXspgpu2bit[83] = Color.FromArgb(255,146 ,73,255);
-                    ZXspgpu2bit[84] = Color.FromArgb(255,182 ,73,0);
-                    ZXspgpu2bit[85] = Color.FromArgb(255,182 ,73,85);
-                    ZXspgpu2bit[86] = Color.FromArgb(255,182 ,73,170);
-                    ZXspgpu2bit[87] = Color.FromArgb(255,182 ,73,255);
-                    ZXspgpu2bit[88] = Color.FromArgb(255,219 ,73,0);
-                    ZXspgpu2bit[89] = Color.FromArgb(255,219 ,73,85);
-                    ZXspgpu2bit[90] = Color.FromArgb(255,219 ,73,170);
-                    ZXspgpu2bit[91] = Color.FromArgb(255,219 ,73,255);
-                    ZXspgpu2bit[92] = Color.FromArgb(255,255 ,73,0);
-                    ZXspgpu2bit[93] = Color.FromArgb(255,255 ,73,85);
-                    ZXspgpu2bit[94] = Color.FromArgb(255,255 ,73,170);
-                    ZXspgpu2bit[95] = Color.FromArgb(255,255 ,73,255);
-                    ZXspgpu2bit[96] = Color.FromArgb(255,0   ,109,0);
-                    ZXspgpu2bit[97] = Color.FromArgb(255,0   ,109,85);
-                    ZXspgpu2bit[98] = Color.FromArgb(255,0   ,109,170);
-                    ZXspgpu2bit[99] = Color.FromArgb(255,0   ,109,255);
-                    ZXspgpu2bit[100] = Color.FromArgb(255,36  ,109,0);
-                    ZXspgpu2bit[101] = Color.FromArgb(255,36  ,109,85);
-                    ZXspgpu2bit[102] = Color.FromArgb(255,36  ,109,170);
-                    ZXspgpu2bit[103] = Color.FromArgb(255,36  ,109,255);
-                    ZXspgpu2bit[104] = Color.FromArgb(255,73  ,109,0);
-                    ZXspgpu2bit[105] = Color.FromArgb(255,73  ,109,85);
-                    ZXspgpu2bit[106] = Color.FromArgb(255,73  ,109,170);
-                    ZXspgpu2bit[107] = Color.FromArgb(255,73  ,109,255);
-                    ZXspgpu2bit[108] = Color.FromArgb(255,109 ,109,0);
-                    ZXspgpu2bit[109] = Color.FromArgb(255,109 ,109,85);
-                    ZXspgpu2bit[110] = Color.FromArgb(255,109 ,109,170);
-                    ZXspgpu2bit[111] = Color.FromArgb(255,109 ,109,255);
-                    ZXspgpu2bit[112] = Color.FromArgb(255,146 ,109,0);
-                    ZXspgpu2bit[113] = Color.FromArgb(255,146 ,109,85);
-                    ZXspgpu2bit[114] = Color.FromArgb(255,146 ,109,170);
-                    ZXspgpu2bit[115] = Color.FromArgb(255,146 ,109,255);
-                    ZXspgpu2bit[116] = Color.FromArgb(255,182 ,109,0);
-                    ZXspgpu2bit[117] = Color.FromArgb(255,182 ,109,85);
-                    ZXspgpu2bit[118] = Color.FromArgb(255,182 ,109,170);
-                    ZXspgpu2bit[119] = Color.FromArgb(255,182 ,109,255);
-                    ZXspgpu2bit[120] = Color.FromArgb(255,219 ,109,0);
-                    ZXspgpu2bit[121] = Color.FromArgb(255,219 ,109,85);
-                    ZXspgpu2bit[122] = Color.FromArgb(255,219 ,109,170);
-                    ZXspgpu2bit[123] = Color.FromArgb(255,219 ,109,255);
-                    ZXspgpu2bit[124] = Color.FromArgb(255,255 ,109,0);
-                    ZXspgpu2bit[125] = Color.FromArgb(255,255 ,109,85);
-                    ZXspgpu2bit[126] = Color.FromArgb(255,255 ,109,170);
-                    ZXspgpu2bit[127] = Color.FromArgb(255,255 ,109,255);
-                    ZXspgpu2bit[128] = Color.FromArgb(255,0   ,146,0);
-                    ZXspgpu2bit[129] = Color.FromArgb(255,0   ,146,85);
-                    ZXspgpu2bit[130] = Color.FromArgb(255,0   ,146,170);
-                    ZXspgpu2bit[131] = Color.FromArgb(255,0   ,146,255);
-                    ZXspgpu2bit[132] = Color.FromArgb(255,36  ,146,0);
-                    ZXspgpu2bit[133] = Color.FromArgb(255,36  ,146,85);
-                    ZXspgpu2bit[134] = Color.FromArgb(255,36  ,146,170);
-                    ZXspgpu2bit[135] = Color.FromArgb(255,36  ,146,255);
-                    ZXspgpu2bit[136] = Color.FromArgb(255,73  ,146,0);
-                    ZXspgpu2bit[137] = Color.FromArgb(255,73  ,146,85);
-                    ZXspgpu2bit[138] = Color.FromArgb(255,73  ,146,170);
-                    ZXspgpu2bit[139] = Color.FromArgb(255,73  ,146,255);
-                    ZXspgpu2bit[140] = Color.FromArgb(255,109 ,146,0);
-                    ZXspgpu2bit[141] = Color.FromArgb(255,109 ,146,85);
-                    ZXspgpu2bit[142] = Color.FromArgb(255,109 ,146,170);
-                    ZXspgpu2bit[143] = Color.FromArgb(255,109 ,146,255);
-                    ZXspgpu2bit[144] = Color.FromArgb(255,146 ,146,0);
-                    ZXspgpu2bit[145] = Color.FromArgb(255,146 ,146,85);
-                    ZXspgpu2bit[146] = Color.FromArgb(255,146 ,146,170);
-                    ZXspgpu2bit[147] = Color.FromArgb(255,146 ,146,255);
-                    ZXspgpu2bit[148] = Color.FromArgb(255,182 ,146,0);
-                    ZXspgpu2bit[149] = Color.FromArgb(255,182 ,146,85);
-                    ZXspgpu2bit[150] = Color.FromArgb(255,182 ,146,170);
-                    ZXspgpu2bit[151] = Color.FromArgb(255,182 ,146,255);
-                    ZXspgpu2bit[152] = Color.FromArgb(255,219 ,146,0);
-                    ZXspgpu2bit[153] = Color.FromArgb(255,219 ,146,85);
-                    ZXspgpu2bit[154] = Color.FromArgb(255,219 ,146,170);
-                    ZXspgpu2bit[155] = Color.FromArgb(255,219 ,146,255);
-                    ZXspgpu2bit[156] = Color.FromArgb(255,255 ,146,0);
-                    ZXspgpu2bit[157] = Color.FromArgb(255,255 ,146,85);
-                    ZXspgpu2bit[158] = Color.FromArgb(255,255 ,146,170);
-                    ZXspgpu2bit[159] = Color.FromArgb(255,255 ,146,255);
-                    ZXspgpu2bit[160] = Color.FromArgb(255,0   ,182,0);
-                    ZXspgpu2bit[161] = Color.FromArgb(255,0   ,182,85);
-                    ZXspgpu2bit[162] = Color.FromArgb(255,0   ,182,170);
-                    ZXspgpu2bit[163] = Color.FromArgb(255,0   ,182,255);
-                    ZXspgpu2bit[164] = Color.FromArgb(255,36  ,182,0);
-                    ZXspgpu2bit[165] = Color.FromArgb(255,36  ,182,85);
-                    ZXspgpu2bit[166] = Color.FromArgb(255,36  ,182,170);
-                    ZXspgpu2bit[167] = Color.FromArgb(255,36  ,182,255);
-                    ZXspgpu2bit[168] = Color.FromArgb(255,73  ,182,0);
-                    ZXspgpu2bit[169] = Color.FromArgb(255,73  ,182,85);
-                    ZXspgpu2bit[170] = Color.FromArgb(255,73  ,182,170);
-                    ZXspgpu2bit[171] = Color.FromArgb(255,73  ,182,255);
-                    ZXspgpu2bit[172] = Color.FromArgb(255,109 ,182,0);
-                    ZXspgpu2bit[173] = Color.FromArgb(255,109 ,182,85);
-                    ZXspgpu2bit[174] = Color.FromArgb(255,109 ,182,170);
-                    ZXspgpu2bit[175] = Color.FromArgb(255,109 ,182,255);
-                    ZXspgpu2bit[176] = Color.FromArgb(255,146 ,182,0);
-                    ZXspgpu2bit[177] = Color.FromArgb(255,146 ,182,85);
-                    ZXspgpu2bit[178] = Color.FromArgb(255,146 ,182,170);
-                    ZXspgpu2bit[179] = Color.FromArgb(255,146 ,182,255);
-                    ZXspgpu2bit[180] = Color.FromArgb(255,182 ,182,0);
-                    ZXspgpu2bit[181] = Color.FromArgb(255,182 ,182,85);
-                    ZXspgpu2bit[182] = Color.FromArgb(255,182 ,182,170);
-                    ZXspgpu2bit[183] = Color.FromArgb(255,182 ,182,255);
-                    ZXspgpu2bit[184] = Color.FromArgb(255,219 ,182,0);
-                    ZXspgpu2bit[185] = Color.FromArgb(255,219 ,182,85);
-                    ZXspgpu2bit[186] = Color.FromArgb(255,219 ,182,170);
-                    ZXspgpu2bit[187] = Color.FromArgb(255,219 ,182,255);
-                    ZXspgpu2bit[188] = Color.FromArgb(255,255 ,182,0);
-                    ZXspgpu2bit[189] = Color.FromArgb(255,255 ,182,85);
-                    ZXspgpu2bit[190] = Color.FromArgb(255,255 ,182,170);
-                    ZXspgpu2bit[191] = Color.FromArgb(255,255 ,182,255);
-                    ZXspgpu2bit[192] = Color.FromArgb(255,0   ,219,0);
-                    ZXspgpu2bit[193] = Color.FromArgb(255,0   ,219,85);
-                    ZXspgpu2bit[194] = Color.FromArgb(255,0   ,219,170);
-                    ZXspgpu2bit[195] = Color.FromArgb(255,0   ,219,255);
-                    ZXspgpu2bit[196] = Color.FromArgb(255,36  ,219,0);
-                    ZXspgpu2bit[197] = Color.FromArgb(255,36  ,219,85);
-                    ZXspgpu2bit[198] = Color.FromArgb(255,36  ,219,170);
-                    ZXspgpu2bit[199] = Color.FromArgb(255,36  ,219,255);
-                    ZXspgpu2bit[200] = Color.FromArgb(255,73  ,219,0);
-                    ZXspgpu2bit[201] = Color.FromArgb(255,73  ,219,85);
-                    ZXspgpu2bit[202] = Color.FromArgb(255,73  ,219,170);
-                    ZXspgpu2bit[203] = Color.FromArgb(255,73  ,219,255);
-                    ZXspgpu2bit[204] = Color.FromArgb(255,109 ,219,0);
-                    ZXspgpu2bit[205] = Color.FromArgb(255,109 ,219,85);
-                    ZXspgpu2bit[206] = Color.FromArgb(255,109 ,219,170);
-                    ZXspgpu2bit[207] = Color.FromArgb(255,109 ,219,255);
-                    ZXspgpu2bit[208] = Color.FromArgb(255,146 ,219,0);
-                    ZXspgpu2bit[209] = Color.FromArgb(255,146 ,219,85);
-                    ZXspgpu2bit[210] = Color.FromArgb(255,146 ,219,170);
-                    ZXspgpu2bit[211] = Color.FromArgb(255,146 ,219,255);
-                    ZXspgpu2bit[212] = Color.FromArgb(255,182 ,219,0);
-                    ZXspgpu2bit[213] = Color.FromArgb(255,182 ,219,85);
-                    ZXspgpu2bit[214] = Color.FromArgb(255,182 ,219,170);
-                    ZXspgpu2bit[215] = Color.FromArgb(255,182 ,219,255);
-                    ZXspgpu2bit[216] = Color.FromArgb(255,219 ,219,0);
-                    ZXspgpu2bit[217] = Color.FromArgb(255,219 ,219,85);
-                    ZXspgpu2bit[218] = Color.FromArgb(255,219 ,219,170);
-                    ZXspgpu2bit[219] = Color.FromArgb(255,219 ,219,255);
-                    ZXspgpu2bit[220] = Color.FromArgb(255,255 ,219,0);
-                    ZXspgpu2bit[221] = Color.FromArgb(255,255 ,219,85);
-                    ZXspgpu2bit[222] = Color.FromArgb(255,255 ,219,170);
-                    ZXspgpu2bit[223] = Color.FromArgb(255,255 ,219,255);
-                    ZXspgpu2bit[224] = Color.FromArgb(255,0   ,255,0);
-                    ZXspgpu2bit[225] = Color.FromArgb(255,0   ,255,85);
-                    ZXspgpu2bit[226] = Color.FromArgb(255,0   ,255,170);
-                    ZXspgpu2bit[227] = Color.FromArgb(255,0   ,255,255);
-                    ZXspgpu2bit[228] = Color.FromArgb(255,36  ,255,0);
-                    ZXspgpu2bit[229] = Color.FromArgb(255,36  ,255,85);
-                    ZXspgpu2bit[230] = Color.FromArgb(255,36  ,255,170);
-                    ZXspgpu2bit[231] = Color.FromArgb(255,36  ,255,255);
-                    ZXspgpu2bit[232] = Color.FromArgb(255,73  ,255,0);
-                    ZXspgpu2bit[233] = Color.FromArgb(255,73  ,255,85);
-                    ZXspgpu2bit[234] = Color.FromArgb(255,73  ,255,170);
-                    ZXspgpu2bit[235] = Color.FromArgb(255,73  ,255,255);
-                    ZXspgpu2bit[236] = Color.FromArgb(255,109 ,255,0);
-                    ZXspgpu2bit[237] = Color.FromArgb(255,109 ,255,85);
-                    ZXspgpu2bit[238] = Color.FromArgb(255,109 ,255,170);
-                    ZXspgpu2bit[239] = Color.FromArgb(255,109 ,255,255);
-                    ZXspgpu2bit[240] = Color.FromArgb(255,146 ,255,0);
-                    ZXspgpu2bit[241] = Color.FromArgb(255,146 ,255,85);
-                    ZXspgpu2bit[242] = Color.FromArgb(255,146 ,255,170);
-                    ZXspgpu2bit[243] = Color.FromArgb(255,146 ,255,255);
-                    ZXspgpu2bit[244] = Color.FromArgb(255,182 ,255,0);
-                    ZXspgpu2bit[245] = Color.FromArgb(255,182 ,255,85);
-                    ZXspgpu2bit[246] = Color.FromArgb(255,182 ,255,170);
-                    ZXspgpu2bit[247] = Color.FromArgb(255,182 ,255,255);
-                    ZXspgpu2bit[248] = Color.FromArgb(255,219 ,255,0);
-                    ZXspgpu2bit[249] = Color.FromArgb(255,219 ,255,85);
-                    ZXspgpu2bit[250] = Color.FromArgb(255,219 ,255,170);
-                    ZXspgpu2bit[251] = Color.FromArgb(255,219 ,255,255);
-                    ZXspgpu2bit[252] = Color.FromArgb(255,255 ,255,0);
-                    ZXspgpu2bit[253] = Color.FromArgb(255,255 ,255,85);
-                    ZXspgpu2bit[254] = Color.FromArgb(255,255 ,255,170);
-                    ZXspgpu2bit[255] = Color.FromArgb(255,255 ,255,255);
+                    Color[] grb332Colors = new System.Drawing.Color[256];
+                    grb332Colors[0] = Color.FromArgb(255,0   ,0,0);
+                    grb332Colors[1] = Color.FromArgb(255,0   ,0,85);
+                    grb332Colors[2] = Color.FromArgb(255,0   ,0,170);
+                    grb332Colors[3] = Color.FromArgb(255,0   ,0,255);
+                    grb332Colors[4] = Color.FromArgb(255,36  ,0,0);
+                    grb332Colors[5] = Color.FromArgb(255,36  ,0,85);
+                    grb332Colors[6] = Color.FromArgb(255,36  ,0,170);
+                    grb332Colors[7] = Color.FromArgb(255,36  ,0,255);
+                    grb332Colors[8] = Color.FromArgb(255,73  ,0,0);
+                    grb332Colors[9] = Color.FromArgb(255,73  ,0,85);
+                    grb332Colors[10] = Color.FromArgb(255,73  ,0,170);
+                    grb332Colors[11] = Color.FromArgb(255,73  ,0,255);
+                    grb332Colors[12] = Color.FromArgb(255,109 ,0,0);
+                    grb332Colors[13] = Color.FromArgb(255,109 ,0,85);
+                    grb332Colors[14] = Color.FromArgb(255,109 ,0,170);
+                    grb332Colors[15] = Color.FromArgb(255,109 ,0,255);
+                    grb332Colors[16] = Color.FromArgb(255,146 ,0,0);
+                    grb332Colors[17] = Color.FromArgb(255,146 ,0,85);
+                    grb332Colors[18] = Color.FromArgb(255,146 ,0,170);
+                    grb332Colors[19] = Color.FromArgb(255,146 ,0,255);
+                    grb332Colors[20] = Color.FromArgb(255,182 ,0,0);
+                    grb332Colors[21] = Color.FromArgb(255,182 ,0,85);
+                    grb332Colors[22] = Color.FromArgb(255,182 ,0,170);
+                    grb332Colors[23] = Color.FromArgb(255,182 ,0,255);
+                    grb332Colors[24] = Color.FromArgb(255,219 ,0,0);
+                    grb332Colors[25] = Color.FromArgb(255,219 ,0,85);
+                    grb332Colors[26] = Color.FromArgb(255,219 ,0,170);
+                    grb332Colors[27] = Color.FromArgb(255,219 ,0,255);
+                    grb332Colors[28] = Color.FromArgb(255,255 ,0,0);
+                    grb332Colors[29] = Color.FromArgb(255,255 ,0,85);
+                    grb332Colors[30] = Color.FromArgb(255,255 ,0,170);
+                    grb332Colors[31] = Color.FromArgb(255,255 ,0,255);
+                    grb332Colors[32] = Color.FromArgb(255,0   ,36,0);
+                    grb332Colors[33] = Color.FromArgb(255,0   ,36,85);
+                    grb332Colors[34] = Color.FromArgb(255,0   ,36,170);
+                    grb332Colors[35] = Color.FromArgb(255,0   ,36,255);
+                    grb332Colors[36] = Color.FromArgb(255,36  ,36,0);
+                    grb332Colors[37] = Color.FromArgb(255,36  ,36,85);
+                    grb332Colors[38] = Color.FromArgb(255,36  ,36,170);
+                    grb332Colors[39] = Color.FromArgb(255,36  ,36,255);
+                    grb332Colors[40] = Color.FromArgb(255,73  ,36,0);
+                    grb332Colors[41] = Color.FromArgb(255,73  ,36,85);
+                    grb332Colors[42] = Color.FromArgb(255,73  ,36,170);
+                    grb332Colors[43] = Color.FromArgb(255,73  ,36,255);
+                    grb332Colors[44] = Color.FromArgb(255,109 ,36,0);
+                    grb332Colors[45] = Color.FromArgb(255,109 ,36,85);
+                    grb332Colors[46] = Color.FromArgb(255,109 ,36,170);
+                    grb332Colors[47] = Color.FromArgb(255,109 ,36,255);
+                    grb332Colors[48] = Color.FromArgb(255,146 ,36,0);
+                    grb332Colors[49] = Color.FromArgb(255,146 ,36,85);
+                    grb332Colors[50] = Color.FromArgb(255,146 ,36,170);
+                    grb332Colors[51] = Color.FromArgb(255,146 ,36,255);
+                    grb332Colors[52] = Color.FromArgb(255,182 ,36,0);
+                    grb332Colors[53] = Color.FromArgb(255,182 ,36,85);
+                    grb332Colors[54] = Color.FromArgb(255,182 ,36,170);
+                    grb332Colors[55] = Color.FromArgb(255,182 ,36,255);
+                    grb332Colors[56] = Color.FromArgb(255,219 ,36,0);
+                    grb332Colors[57] = Color.FromArgb(255,219 ,36,85);
+                    grb332Colors[58] = Color.FromArgb(255,219 ,36,170);
+                    grb332Colors[59] = Color.FromArgb(255,219 ,36,255);
+                    grb332Colors[60] = Color.FromArgb(255,255 ,36,0);
+                    grb332Colors[61] = Color.FromArgb(255,255 ,36,85);
+                    grb332Colors[62] = Color.FromArgb(255,255 ,36,170);
+                    grb332Colors[63] = Color.FromArgb(255,255 ,36,255);
+                    grb332Colors[64] = Color.FromArgb(255,0   ,73,0);
+                    grb332Colors[65] = Color.FromArgb(255,0   ,73,85);
+                    grb332Colors[66] = Color.FromArgb(255,0   ,73,170);
+                    grb332Colors[67] = Color.FromArgb(255,0   ,73,255);
+                    grb332Colors[68] = Color.FromArgb(255,36  ,73,0);
+                    grb332Colors[69] = Color.FromArgb(255,36  ,73,85);
+                    grb332Colors[70] = Color.FromArgb(255,36  ,73,170);
+                    grb332Colors[71] = Color.FromArgb(255,36  ,73,255);
+                    grb332Colors[72] = Color.FromArgb(255,73  ,73,0);
+                    grb332Colors[73] = Color.FromArgb(255,73  ,73,85);
+                    grb332Colors[74] = Color.FromArgb(255,73  ,73,170);
+                    grb332Colors[75] = Color.FromArgb(255,73  ,73,255);
+                    grb332Colors[76] = Color.FromArgb(255,109 ,73,0);
+                    grb332Colors[77] = Color.FromArgb(255,109 ,73,85);
+                    grb332Colors[78] = Color.FromArgb(255,109 ,73,170);
+                    grb332Colors[79] = Color.FromArgb(255,109 ,73,255);
+                    grb332Colors[80] = Color.FromArgb(255,146 ,73,0);
+                    grb332Colors[81] = Color.FromArgb(255,146 ,73,85);
+                    grb332Colors[82] = Color.FromArgb(255,146 ,73,170);
+                    grb332Colors[83] = Color.FromArgb(255,146 ,73,255);
+                    grb332Colors[84] = Color.FromArgb(255,182 ,73,0);
+                    grb332Colors[85] = Color.FromArgb(255,182 ,73,85);
+                    grb332Colors[86] = Color.FromArgb(255,182 ,73,170);
+                    grb332Colors[87] = Color.FromArgb(255,182 ,73,255);
+                    grb332Colors[88] = Color.FromArgb(255,219 ,73,0);
+                    grb332Colors[89] = Color.FromArgb(255,219 ,73,85);
+                    grb332Colors[90] = Color.FromArgb(255,219 ,73,170);
+                    grb332Colors[91] = Color.FromArgb(255,219 ,73,255);
+                    grb332Colors[92] = Color.FromArgb(255,255 ,73,0);
+                    grb332Colors[93] = Color.FromArgb(255,255 ,73,85);
+                    grb332Colors[94] = Color.FromArgb(255,255 ,73,170);
+                    grb332Colors[95] = Color.FromArgb(255,255 ,73,255);
+                    grb332Colors[96] = Color.FromArgb(255,0   ,109,0);
+                    grb332Colors[97] = Color.FromArgb(255,0   ,109,85);
+                    grb332Colors[98] = Color.FromArgb(255,0   ,109,170);
+                    grb332Colors[99] = Color.FromArgb(255,0   ,109,255);
+                    grb332Colors[100] = Color.FromArgb(255,36  ,109,0);
+                    grb332Colors[101] = Color.FromArgb(255,36  ,109,85);
+                    grb332Colors[102] = Color.FromArgb(255,36  ,109,170);
+                    grb332Colors[103] = Color.FromArgb(255,36  ,109,255);
+                    grb332Colors[104] = Color.FromArgb(255,73  ,109,0);
+                    grb332Colors[105] = Color.FromArgb(255,73  ,109,85);
+                    grb332Colors[106] = Color.FromArgb(255,73  ,109,170);
+                    grb332Colors[107] = Color.FromArgb(255,73  ,109,255);
+                    grb332Colors[108] = Color.FromArgb(255,109 ,109,0);
+                    grb332Colors[109] = Color.FromArgb(255,109 ,109,85);
+                    grb332Colors[110] = Color.FromArgb(255,109 ,109,170);
+                    grb332Colors[111] = Color.FromArgb(255,109 ,109,255);
+                    grb332Colors[112] = Color.FromArgb(255,146 ,109,0);
+                    grb332Colors[113] = Color.FromArgb(255,146 ,109,85);
+                    grb332Colors[114] = Color.FromArgb(255,146 ,109,170);
+                    grb332Colors[115] = Color.FromArgb(255,146 ,109,255);
+                    grb332Colors[116] = Color.FromArgb(255,182 ,109,0);
+                    grb332Colors[117] = Color.FromArgb(255,182 ,109,85);
+                    grb332Colors[118] = Color.FromArgb(255,182 ,109,170);
+                    grb332Colors[119] = Color.FromArgb(255,182 ,109,255);
+                    grb332Colors[120] = Color.FromArgb(255,219 ,109,0);
+                    grb332Colors[121] = Color.FromArgb(255,219 ,109,85);
+                    grb332Colors[122] = Color.FromArgb(255,219 ,109,170);
+                    grb332Colors[123] = Color.FromArgb(255,219 ,109,255);
+                    grb332Colors[124] = Color.FromArgb(255,255 ,109,0);
+                    grb332Colors[125] = Color.FromArgb(255,255 ,109,85);
+                    grb332Colors[126] = Color.FromArgb(255,255 ,109,170);
+                    grb332Colors[127] = Color.FromArgb(255,255 ,109,255);
+                    grb332Colors[128] = Color.FromArgb(255,0   ,146,0);
+                    grb332Colors[129] = Color.FromArgb(255,0   ,146,85);
+                    grb332Colors[130] = Color.FromArgb(255,0   ,146,170);
+                    grb332Colors[131] = Color.FromArgb(255,0   ,146,255);
+                    grb332Colors[132] = Color.FromArgb(255,36  ,146,0);
+                    grb332Colors[133] = Color.FromArgb(255,36  ,146,85);
+                    grb332Colors[134] = Color.FromArgb(255,36  ,146,170);
+                    grb332Colors[135] = Color.FromArgb(255,36  ,146,255);
+                    grb332Colors[136] = Color.FromArgb(255,73  ,146,0);
+                    grb332Colors[137] = Color.FromArgb(255,73  ,146,85);
+                    grb332Colors[138] = Color.FromArgb(255,73  ,146,170);
+                    grb332Colors[139] = Color.FromArgb(255,73  ,146,255);
+                    grb332Colors[140] = Color.FromArgb(255,109 ,146,0);
+                    grb332Colors[141] = Color.FromArgb(255,109 ,146,85);
+                    grb332Colors[142] = Color.FromArgb(255,109 ,146,170);
+                    grb332Colors[143] = Color.FromArgb(255,109 ,146,255);
+                    grb332Colors[144] = Color.FromArgb(255,146 ,146,0);
+                    grb332Colors[145] = Color.FromArgb(255,146 ,146,85);
+                    grb332Colors[146] = Color.FromArgb(255,146 ,146,170);
+                    grb332Colors[147] = Color.FromArgb(255,146 ,146,255);
+                    grb332Colors[148] = Color.FromArgb(255,182 ,146,0);
+                    grb332Colors[149] = Color.FromArgb(255,182 ,146,85);
+                    grb332Colors[150] = Color.FromArgb(255,182 ,146,170);
+                    grb332Colors[151] = Color.FromArgb(255,182 ,146,255);
+                    grb332Colors[152] = Color.FromArgb(255,219 ,146,0);
+                    grb332Colors[153] = Color.FromArgb(255,219 ,146,85);
+                    grb332Colors[154] = Color.FromArgb(255,219 ,146,170);
+                    grb332Colors[155] = Color.FromArgb(255,219 ,146,255);
+                    grb332Colors[156] = Color.FromArgb(255,255 ,146,0);
+                    grb332Colors[157] = Color.FromArgb(255,255 ,146,85);
+                    grb332Colors[158] = Color.FromArgb(255,255 ,146,170);
+                    grb332Colors[159] = Color.FromArgb(255,255 ,146,255);
+                    grb332Colors[160] = Color.FromArgb(255,0   ,182,0);
+                    grb332Colors[161] = Color.FromArgb(255,0   ,182,85);
+                    grb332Colors[162] = Color.FromArgb(255,0   ,182,170);
+                    grb332Colors[163] = Color.FromArgb(255,0   ,182,255);
+                    grb332Colors[164] = Color.FromArgb(255,36  ,182,0);
+                    grb332Colors[165] = Color.FromArgb(255,36  ,182,85);
+                    grb332Colors[166] = Color.FromArgb(255,36  ,182,170);
+                    grb332Colors[167] = Color.FromArgb(255,36  ,182,255);
+                    grb332Colors[168] = Color.FromArgb(255,73  ,182,0);
+                    grb332Colors[169] = Color.FromArgb(255,73  ,182,85);
+                    grb332Colors[170] = Color.FromArgb(255,73  ,182,170);
+                    grb332Colors[171] = Color.FromArgb(255,73  ,182,255);
+                    grb332Colors[172] = Color.FromArgb(255,109 ,182,0);
+                    grb332Colors[173] = Color.FromArgb(255,109 ,182,85);
+                    grb332Colors[174] = Color.FromArgb(255,109 ,182,170);
+                    grb332Colors[175] = Color.FromArgb(255,109 ,182,255);
+                    grb332Colors[176] = Color.FromArgb(255,146 ,182,0);
+                    grb332Colors[177] = Color.FromArgb(255,146 ,182,85);
+                    grb332Colors[178] = Color.FromArgb(255,146 ,182,170);
+                    grb332Colors[179] = Color.FromArgb(255,146 ,182,255);
+                    grb332Colors[180] = Color.FromArgb(255,182 ,182,0);
+                    grb332Colors[181] = Color.FromArgb(255,182 ,182,85);
+                    grb332Colors[182] = Color.FromArgb(255,182 ,182,170);
+                    grb332Colors[183] = Color.FromArgb(255,182 ,182,255);
+                    grb332Colors[184] = Color.FromArgb(255,219 ,182,0);
+                    grb332Colors[185] = Color.FromArgb(255,219 ,182,85);
+                    grb332Colors[186] = Color.FromArgb(255,219 ,182,170);
+                    grb332Colors[187] = Color.FromArgb(255,219 ,182,255);
+                    grb332Colors[188] = Color.FromArgb(255,255 ,182,0);
+                    grb332Colors[189] = Color.FromArgb(255,255 ,182,85);
+                    grb332Colors[190] = Color.FromArgb(255,255 ,182,170);
+                    grb332Colors[191] = Color.FromArgb(255,255 ,182,255);
+                    grb332Colors[192] = Color.FromArgb(255,0   ,219,0);
+                    grb332Colors[193] = Color.FromArgb(255,0   ,219,85);
+                    grb332Colors[194] = Color.FromArgb(255,0   ,219,170);
+                    grb332Colors[195] = Color.FromArgb(255,0   ,219,255);
+                    grb332Colors[196] = Color.FromArgb(255,36  ,219,0);
+                    grb332Colors[197] = Color.FromArgb(255,36  ,219,85);
+                    grb332Colors[198] = Color.FromArgb(255,36  ,219,170);
+                    grb332Colors[199] = Color.FromArgb(255,36  ,219,255);
+                    grb332Colors[200] = Color.FromArgb(255,73  ,219,0);
+                    grb332Colors[201] = Color.FromArgb(255,73  ,219,85);
+                    grb332Colors[202] = Color.FromArgb(255,73  ,219,170);
+                    grb332Colors[203] = Color.FromArgb(255,73  ,219,255);
+                    grb332Colors[204] = Color.FromArgb(255,109 ,219,0);
+                    grb332Colors[205] = Color.FromArgb(255,109 ,219,85);
+                    grb332Colors[206] = Color.FromArgb(255,109 ,219,170);
+                    grb332Colors[207] = Color.FromArgb(255,109 ,219,255);
+                    grb332Colors[208] = Color.FromArgb(255,146 ,219,0);
+                    grb332Colors[209] = Color.FromArgb(255,146 ,219,85);
+                    grb332Colors[210] = Color.FromArgb(255,146 ,219,170);
+                    grb332Colors[211] = Color.FromArgb(255,146 ,219,255);
+                    grb332Colors[212] = Color.FromArgb(255,182 ,219,0);
+                    grb332Colors[213] = Color.FromArgb(255,182 ,219,85);
+                    grb332Colors[214] = Color.FromArgb(255,182 ,219,170);
+                    grb332Colors[215] = Color.FromArgb(255,182 ,219,255);
+                    grb332Colors[216] = Color.FromArgb(255,219 ,219,0);
+                    grb332Colors[217] = Color.FromArgb(255,219 ,219,85);
+                    grb332Colors[218] = Color.FromArgb(255,219 ,219,170);
+                    grb332Colors[219] = Color.FromArgb(255,219 ,219,255);
+                    grb332Colors[220] = Color.FromArgb(255,255 ,219,0);
+                    grb332Colors[221] = Color.FromArgb(255,255 ,219,85);
+                    grb332Colors[222] = Color.FromArgb(255,255 ,219,170);
+                    grb332Colors[223] = Color.FromArgb(255,255 ,219,255);
+                    grb332Colors[224] = Color.FromArgb(255,0   ,255,0);
+                    grb332Colors[225] = Color.FromArgb(255,0   ,255,85);
+                    grb332Colors[226] = Color.FromArgb(255,0   ,255,170);
+                    grb332Colors[227] = Color.FromArgb(255,0   ,255,255);
+                    grb332Colors[228] = Color.FromArgb(255,36  ,255,0);
+                    grb332Colors[229] = Color.FromArgb(255,36  ,255,85);
+                    grb332Colors[230] = Color.FromArgb(255,36  ,255,170);
+                    grb332Colors[231] = Color.FromArgb(255,36  ,255,255);
+                    grb332Colors[232] = Color.FromArgb(255,73  ,255,0);
+                    grb332Colors[233] = Color.FromArgb(255,73  ,255,85);
+                    grb332Colors[234] = Color.FromArgb(255,73  ,255,170);
+                    grb332Colors[235] = Color.FromArgb(255,73  ,255,255);
+                    grb332Colors[236] = Color.FromArgb(255,109 ,255,0);
+                    grb332Colors[237] = Color.FromArgb(255,109 ,255,85);
+                    grb332Colors[238] = Color.FromArgb(255,109 ,255,170);
+                    grb332Colors[239] = Color.FromArgb(255,109 ,255,255);
+                    grb332Colors[240] = Color.FromArgb(255,146 ,255,0);
+                    grb332Colors[241] = Color.FromArgb(255,146 ,255,85);
+                    grb332Colors[242] = Color.FromArgb(255,146 ,255,170);
+                    grb332Colors[243] = Color.FromArgb(255,146 ,255,255);
+                    grb332Colors[244] = Color.FromArgb(255,182 ,255,0);
+                    grb332Colors[245] = Color.FromArgb(255,182 ,255,85);
+                    grb332Colors[246] = Color.FromArgb(255,182 ,255,170);
+                    grb332Colors[247] = Color.FromArgb(255,182 ,255,255);
+                    grb332Colors[248] = Color.FromArgb(255,219 ,255,0);
+                    grb332Colors[249] = Color.FromArgb(255,219 ,255,85);
+                    grb332Colors[250] = Color.FromArgb(255,219 ,255,170);
+                    grb332Colors[251] = Color.FromArgb(255,219 ,255,255);
+                    grb332Colors[252] = Color.FromArgb(255,255 ,255,0);
+                    grb332Colors[253] = Color.FromArgb(255,255 ,255,85);
+                    grb332Colors[254] = Color.FromArgb(255,255 ,255,170);
+                    grb332Colors[255] = Color.FromArgb(255,255 ,255,255);
 
                     // Each of the 64 bytes after the 6912 screen bytes selects one table colour.
                     // This replaces every ZXcolors entry, including the 16 fixed ones, so in this
                     // mode the fixed values have no effect.
                     for (int i=0;i<64;i++)
                     {
-                       ZXcolors[i] = ZXspgpu2bit[source_mem[6912+i]];
+                       ZXcolors[i] = grb332Colors[source_mem[6912+i]];
                     }
                 }
 
-                // y runs over 192 pixel rows and x over 32 byte columns. uminus advances with x
-                // and is never reset per row, so it equals y*32 + x and stays in step with
-                // zxdisplay.
+                // y runs over 192 pixel rows and x over 32 byte columns. displayIndex advances
+                // with x and is never reset per row, so it equals y*32 + x and stays in step
+                // with zxdisplay.
                 for (int y = 0; y <= 191; y++) 
                 {
-                    for (int x = 0; x <= 31; uminus++, x++)  
+                    for (int x = 0; x <= 31; displayIndex++, x++)  
                     {
-                        color1 = 0;
-                        color2 = 0;
+                        brightOffset = 0;
                         bright = 0;
+                        flash = 0;
                         // One attribute covers an 8×8 cell, so row y uses attribute row y/8. For
                         // y=13, x=5 the byte comes from 6144 + 1*32 + 5 = 6181.
-                        attuninib = source_mem[6144 + ((y / 8) * 32) + x];
+                        attribute = source_mem[6144 + ((y / 8) * 32) + x];
 
-                        // Bit 7 is stripped and remembered in bright. The classic path below
+                        // Bit 7 is stripped and remembered in flash. The classic path below
                         // ignores it; only the 6976-byte path uses it to pick a palette bank.
-                        if ((attuninib & 0x80) != 0) 
+                        if ((attribute & 0x80) != 0) 
                         {
-                            attuninib -= 128;
+                            attribute -= 128;
+                            flash = 1;
+                        }
+                        // Bit 6 is stripped and recorded twice: brightOffset=8 shifts classic
+                        // indices into the 255-intensity half, and bright=1 moves 6976-byte
+                        // indices up by 16. After both strips, attribute holds 0–63, with paper
+                        // in bits 3–5 and ink in bits 0–2.
+                        if ((attribute & 0x40) != 0) 
+                        {
+                            attribute -= 64;
+                            brightOffset = 8;
                             bright = 1;
                         }
-                        // Bit 6 is stripped and recorded twice: color1=8 shifts classic indices
-                        // into the 255-intensity half, and color2=1 moves 6976-byte indices up by
-                        // 16. After both strips, attuninib holds 0–63, with paper in bits 3–5 and
-                        // ink in bits 0–2.
-                        if ((attuninib & 0x40) != 0) 
-                        {
-                            attuninib -= 64;
-                            color1 = 8;
-                            color2 = 1;
-                        }
-                        // Here the two top bits choose one of four 16-entry banks (bank = color2 +
-                        // 2×bright), with ink in the bank's first 8 entries and paper in its last
-                        // 8. Example: attribute 0xC5 strips to 5 with bright=1 and color2=1. That
-                        // gives ink e = 5+16+32 = 53 and paper rr = 0+8+16+32 = 56. Indices stay
+                        // Here the two top bits choose one of four 16-entry banks (bank = bright +
+                        // 2×flash), with ink in the bank's first 8 entries and paper in its last
+                        // 8. Example: attribute 0xC5 strips to 5 with flash=1 and bright=1. That
+                        // gives ink = 5+16+32 = 53 and paper = 0+8+16+32 = 56. Indices stay
                         // within 0–63.
                         if(len_source_mem == 6912 + 64)
                         {
-                            rr = attuninib / 8;
-                            e = attuninib - (rr*8);
-                            e = e + (color2 * 16) + (bright * 32);
-                            rr = rr + 8 + (color2 * 16) + (bright * 32);
+                            paper = attribute / 8;
+                            ink = attribute - (paper*8);
+                            ink = ink + (bright * 16) + (flash * 32);
+                            paper = paper + 8 + (bright * 16) + (flash * 32);
                         }
                         else
                         {
                             // Classic indices stay in 0–15. Example: 0x47 strips bit 6 to leave 7,
-                            // with color1=8. Paper rr = 0+8 = 8 (black) and ink e = 7+8 = 15
+                            // with brightOffset=8. Paper = 0+8 = 8 (black) and ink = 7+8 = 15
                             // (255,255,255).
-                            rr = attuninib / 8;
-                            e = attuninib - (rr * 8) + color1;
-                            rr = rr + color1;
+                            paper = attribute / 8;
+                            ink = attribute - (paper * 8) + brightOffset;
+                            paper = paper + brightOffset;
                         }
 
-                        // u is the x position of the leftmost pixel in this byte's 8-pixel run.
-                        u = x * 8;
+                        // runLeft is the x position of the leftmost pixel in this byte's 8-pixel run.
+                        runLeft = x * 8;
                         // All-clear and all-set bytes fill the run directly with paper or ink.
                         // They give the same result the bitwise default branch would.
-                        switch (zxdisplay[uminus]) {
+                        switch (zxdisplay[displayIndex]) {
                             case 0:
                                 for (int p = 0; p <= 7; p++)
                                 {
-                                    bitmap256x192.SetPixel(u + p, y, ZXcolors[rr]);
+                                    bitmap256x192.SetPixel(runLeft + p, y, ZXcolors[paper]);
                                 }
                                 break;
                             case 255:
                                 for (int p = 0; p <= 7; p++) 
                                 {
-                                    bitmap256x192.SetPixel(u + p, y, ZXcolors[e]);
+                                    bitmap256x192.SetPixel(runLeft + p, y, ZXcolors[ink]);
                                 }
                                 break;
                             default:
-                                // Bit p maps to column u + 7 − p, so the most significant bit is
-                                // the leftmost pixel. Set bits take ink e and clear bits take
-                                // paper rr. For byte 0x81, only columns u and u+7 get ink.
+                                // Bit p maps to column runLeft + 7 − p, so the most significant bit
+                                // is the leftmost pixel. Set bits take ink and clear bits take
+                                // paper. For byte 0x81, only columns runLeft and runLeft+7 get ink.
                                 for (byte p = 0; p <= 7; p++)  
-                                    if ((zxdisplay[uminus] & (byte) Math.Pow(2, p)) == (byte) Math.Pow(2, p))
+                                    if ((zxdisplay[displayIndex] & (byte) Math.Pow(2, p)) == (byte) Math.Pow(2, p))
                                     {
-                                        bitmap256x192.SetPixel(u + (7 - p), y, ZXcolors[e]);
+                                        bitmap256x192.SetPixel(runLeft + (7 - p), y, ZXcolors[ink]);
                                     }
                                     else
                                     {
-                                        bitmap256x192.SetPixel(u + (7 - p), y, ZXcolors[rr]);
+                                        bitmap256x192.SetPixel(runLeft + (7 - p), y, ZXcolors[paper]);
                                     }
                                 break;
                         }
