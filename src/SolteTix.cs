@@ -55,18 +55,18 @@ namespace ZXThumbnailer
 
             // If the dump is shorter than 6912 bytes, indexing throws. The empty catch then leaves
             // hBitmap zero.
-            byte[] rgbData = new byte[(int)statstg.cbSize];
+            byte[] bytes = new byte[(int)statstg.cbSize];
             // This buffer receives the count of bytes read and is freed even if Read throws.
             IntPtr pcbReadPtr = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(System.Runtime.InteropServices.Marshal.SizeOf(typeof(ulong)));
             try
             {
-                Stream.Read(rgbData, rgbData.Length, pcbReadPtr);
+                Stream.Read(bytes, bytes.Length, pcbReadPtr);
             }
             finally
             {
                 System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pcbReadPtr);
             }
-            return rgbData;
+            return bytes;
         }
 
         public void GetThumbnail(int squareLength, out IntPtr hBitmap, out WTS_ALPHATYPE bitmapType)
@@ -100,89 +100,86 @@ namespace ZXThumbnailer
                 // The output is always 256×192 whatever size is requested.
                 using (Bitmap bmp = new Bitmap(256, 192))
                 {
-                    byte[] abitmapData = new byte[6912];
-                    byte[] abyte = new byte[6912];
-                    abitmapData = GetStreamContents();
+                    byte[] source_mem = new byte[6912];
+                    byte[] zxdisplay = new byte[6912];
+                    source_mem = GetStreamContents();
 
-                    int key = 0;
-                    int n = 0;
-                    int o = 0;
-                    int o2 = 0;
-                    for (n = 0; n <= 2; n++)
+                    int displayIndex = 0;
+                    for (int third = 0; third <= 2; third++)
                     {
-                        for (o = 0; o <= 7; o++)
+                        for (int charRow = 0; charRow <= 7; charRow++)
                         {
-                            // o selects the character row (32-byte step) and each 256-byte step
-                            // moves down one pixel line. For example, third 0, character row 1,
-                            // line 1 is read from offset 288. This fills abyte in plain
-                            // top-to-bottom order, so row p2 starts at p2*32.
-                            for (o2 = 2048 * n + o * 32; o2 <= 2048 * (n + 1) - 1; o2 = o2 + 256)
+                            // Each character row is a 32-byte step and each 256-byte step moves
+                            // down one pixel line. For example, third 0, character row 1,
+                            // line 1 is read from offset 288. This fills zxdisplay in plain
+                            // top-to-bottom order, so row y starts at y*32.
+                            for (int lineStart = 2048 * third + charRow * 32; lineStart <= 2048 * (third + 1) - 1; lineStart = lineStart + 256)
                             {
                                 for (int i = 0; i <= 31; i++)
                                 {
-                                    abyte[key] = abitmapData[o2 + i];
-                                    key++;
+                                    zxdisplay[displayIndex] = source_mem[lineStart + i];
+                                    displayIndex++;
                                 }
                             }
                         }
                     }
 
-                    key = 0;
-                    int j = 0;
-                    int p = 0;
-                    int H = 0;
+                    displayIndex = 0;
+                    int runLeft = 0;
+                    int ink = 0;
+                    int paper = 0;
 
-                    for (int p2 = 0; p2 <= 191; p2++)
+                    for (int y = 0; y <= 191; y++)
                     {
-                        for (int q = 0; q <= 31; key++, q++)
+                        for (int x = 0; x <= 31; displayIndex++, x++)
                         {
-                            int OI = 0;
+                            int brightOffset = 0;
                             // Attributes follow the 6144 pixel bytes, one per 8×8 cell. For
-                            // example, p2=100 reads from 6144+12*32+q.
-                            int C = abitmapData[6144 + p2 / 8 * 32 + q];
+                            // example, y=100 reads from 6144+12*32+x.
+                            int attribute = source_mem[6144 + y / 8 * 32 + x];
                             // Bit 7 is dropped, so every cell is drawn in its steady colours.
-                            if ((C & 128) != 0)
-                                C -= 128;
+                            if ((attribute & 128) != 0)
+                                attribute -= 128;
                             // Bit 6 adds 8 to both ink and paper so they index the bright half of
                             // the palette.
-                            if ((C & 64) != 0)
+                            if ((attribute & 64) != 0)
                             {
-                                C -= 64;
-                                OI = 8;
+                                attribute -= 64;
+                                brightOffset = 8;
                             }
 
-                            // Paper is bits 3-5 and ink is bits 0-2. For example, C=71 has the
-                            // bright bit set with paper 0 and ink 7, giving paper index 8 and ink
-                            // index 15.
-                            H = C / 8;
-                            p = C - H * 8 + OI;
-                            H = H + OI;
-                            j = q * 8;
+                            // Paper is bits 3-5 and ink is bits 0-2. For example, attribute=71 has
+                            // the bright bit set with paper 0 and ink 7, giving paper index 8 and
+                            // ink index 15.
+                            paper = attribute / 8;
+                            ink = attribute - paper * 8 + brightOffset;
+                            paper = paper + brightOffset;
+                            runLeft = x * 8;
 
                             // An all-clear or all-set byte paints the cell row in a single colour
                             // without testing bits.
-                            switch (abyte[key])
+                            switch (zxdisplay[displayIndex])
                             {
                                 case 0:
-                                    for (int q1 = 0; q1 <= 7; q1++)
-                                        bmp.SetPixel(j + q1, p2, ascrCols[H]);
+                                    for (int p = 0; p <= 7; p++)
+                                        bmp.SetPixel(runLeft + p, y, ascrCols[paper]);
                                     break;
 
                                 case 255:
-                                    for (int q2 = 0; q2 <= 7; q2++)
-                                        bmp.SetPixel(j + q2, p2, ascrCols[p]);
+                                    for (int p = 0; p <= 7; p++)
+                                        bmp.SetPixel(runLeft + p, y, ascrCols[ink]);
                                     break;
 
                                 default:
-                                    for (byte ri = 0; ri <= 7; ri++)
+                                    for (byte p = 0; p <= 7; p++)
                                     {
-                                        // Bit ri is pixel 7-ri, so the most significant bit is the
+                                        // Bit p is pixel 7-p, so the most significant bit is the
                                         // leftmost pixel.
-                                        byte rip = (byte)Math.Pow(2, ri);
-                                        if ((abyte[key] & rip) == rip)
-                                            bmp.SetPixel(j + (7 - ri), p2, ascrCols[p]);
+                                        byte mask = (byte)Math.Pow(2, p);
+                                        if ((zxdisplay[displayIndex] & mask) == mask)
+                                            bmp.SetPixel(runLeft + (7 - p), y, ascrCols[ink]);
                                         else
-                                            bmp.SetPixel(j + (7 - ri), p2, ascrCols[H]);
+                                            bmp.SetPixel(runLeft + (7 - p), y, ascrCols[paper]);
                                     }
                                     break;
                             }
