@@ -57,14 +57,14 @@ namespace ZXThumbnailer
             // hBitmap zero.
             byte[] bytes = new byte[(int)statstg.cbSize];
             // This buffer receives the count of bytes read and is freed even if Read throws.
-            IntPtr pcbReadPtr = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(System.Runtime.InteropServices.Marshal.SizeOf(typeof(ulong)));
+            IntPtr pcbReadPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(ulong)));
             try
             {
                 Stream.Read(bytes, bytes.Length, pcbReadPtr);
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pcbReadPtr);
+                Marshal.FreeCoTaskMem(pcbReadPtr);
             }
             return bytes;
         }
@@ -100,9 +100,8 @@ namespace ZXThumbnailer
                 // The output is always 256×192 whatever size is requested.
                 using (Bitmap bmp = new Bitmap(256, 192))
                 {
-                    byte[] source_mem = new byte[6912];
+                    byte[] source_mem = GetStreamContents();
                     byte[] zxdisplay = new byte[6912];
-                    source_mem = GetStreamContents();
 
                     int displayIndex = 0;
                     for (int third = 0; third <= 2; third++)

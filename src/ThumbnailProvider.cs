@@ -88,7 +88,7 @@ namespace ZXThumbnailer {
             // Index bits: bit 0 adds blue, bit 1 red and bit 2 green, so 5 = 1+4 gives
             // (0,192,192). Entries 0–7 use 192 per lit channel. The array holds 64 entries so that
             // indices up to 63 from the 6976-byte path fit.
-            System.Drawing.Color[] ZXcolors = new System.Drawing.Color[64];
+            Color[] ZXcolors = new Color[64];
             ZXcolors[0] = Color.FromArgb(255, 0, 0, 0);
             ZXcolors[1] = Color.FromArgb(255, 0, 0, 192);
             ZXcolors[2] = Color.FromArgb(255, 192, 0, 0);
@@ -114,12 +114,10 @@ namespace ZXThumbnailer {
 
             // Bitmap(int, int) uses 32bpp ARGB. The drawing loops overwrite all 192 rows × 256
             // columns, so the initial content never shows.
-            using (System.Drawing.Bitmap bitmap256x192 = new System.Drawing.Bitmap(256, 192))
+            using (Bitmap bitmap256x192 = new Bitmap(256, 192))
             {
-                byte[] source_mem = new byte[1];
-                byte[] target_mem = new byte[6912 + 64];
                 // A null result covers both a missing stream and a size outside 0–6976 bytes.
-                source_mem = GetStreamContents();
+                byte[] source_mem = GetStreamContents();
                 if (source_mem == null)
                 {
                     return;
@@ -141,7 +139,7 @@ namespace ZXThumbnailer {
                     // attribute bytes are set to 0x38. That value splits as paper 7 and ink 0, so
                     // such files draw black ink on (192,192,192) grey paper. len_source_mem keeps
                     // the value 6144, which routes later steps to the classic palette.
-                    target_mem = source_mem;
+                    byte[] target_mem = source_mem;
                     source_mem = new byte[6912];
                     Array.Copy(target_mem, source_mem, 6144);
                     for(int i=6144; i<6912; i++)
@@ -183,7 +181,7 @@ namespace ZXThumbnailer {
                     // 2–4 and blue in bits 0–1. The 3-bit channels run 0,36,73,109,146,182,219,255
                     // and the 2-bit one runs 0,85,170,255. For example, index 227 = 7×32 + 0×4 + 3
                     // gives (0,255,255).
-                    Color[] grb332Colors = new System.Drawing.Color[256];
+                    Color[] grb332Colors = new Color[256];
                     grb332Colors[0] = Color.FromArgb(255,0   ,0,0);
                     grb332Colors[1] = Color.FromArgb(255,0   ,0,85);
                     grb332Colors[2] = Color.FromArgb(255,0   ,0,170);
